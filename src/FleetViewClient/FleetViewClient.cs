@@ -12,6 +12,8 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Runtime.ExceptionServices;
 
+[assembly: XmlConfigurator(ConfigFile = "log4net.config", Watch = true)]
+
 namespace FMSCLient
 {
     public class FleetViewClient

@@ -56,7 +56,7 @@ namespace FleetViewClient.Services
             try
             {
                 folderVersions = File.ReadAllLines(LOCAL_GENIE_VERSION_URL);
-                fms_json = File.ReadAllText("json\\fms.json");
+                fms_json = File.ReadAllText("json/fms.json");
             }
             catch (Exception)
             {

@@ -94,7 +94,7 @@ namespace FleetViewClient.Services
             }
             else
             {
-                Environment.Exit(1);
+                System.Environment.Exit(1);
             }
         }
 

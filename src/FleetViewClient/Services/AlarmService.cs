@@ -58,7 +58,7 @@ namespace FleetViewClient.Services
         private Dictionary<int, ChannelConfig> channelConfigs;
         private IDBService info;
 
-        public AlarmService(IOServerDcomWrapper wrapper, DatabaseService databaseService, ConfigService config, IDBService info)
+        public AlarmService(IIOServerDcomWrapper wrapper, DatabaseService databaseService, ConfigService config, IDBService info)
         {
             this.config = config;
             this.info = info;

@@ -37,7 +37,7 @@ namespace FleetViewClient.Services
         private void checkUpdate(object sender, EventArgs e, bool silentUpdate)
         {
             IsSlientUpdate = silentUpdate;
-            AutoUpdater.Start($"https://fms.updates.example/api/v1.3/log/checkClientUpdate?vesselId={configService.GetVesselId()}");
+            AutoUpdater.Start($"{configService.GetUpdateUrl()}?vesselId={configService.GetVesselId()}");
         }
 
         private void AutoUpdaterOnCheckForUpdateEvent(UpdateInfoEventArgs args)
@@ -72,7 +72,7 @@ namespace FleetViewClient.Services
                                 string destBackup = @"D:\Software\System\FMS" + $"{DateTime.Now.Year}{DateTime.Now.Month}{DateTime.Now.Hour}{DateTime.Now.Minute}";
 
                                 CreateBackUp(current, destBackup, true);
-                                Environment.Exit(1);
+                                System.Environment.Exit(1);
                             }
                         }
                         catch (Exception exception)

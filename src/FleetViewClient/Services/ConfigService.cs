@@ -11,7 +11,7 @@ namespace FleetViewClient.Services
 {
     public class ConfigService
     {
-        public const string CONFIG_FILE = "json\\fms.json";
+        public const string CONFIG_FILE = "json/fms.json";
         public bool IsConnected = false;
         readonly FMSLib.Models.Config config;
 
@@ -31,7 +31,7 @@ namespace FleetViewClient.Services
             if (config.Servers.Length < 1)
             {
                 MessageBox.Show($@"No server configured in {CONFIG_FILE}. Application exit.");
-                Environment.Exit(1);
+                System.Environment.Exit(1);
             }
         }
 
@@ -53,6 +53,11 @@ namespace FleetViewClient.Services
         public bool GetAutoUpdate()
         {
             return config.AutoInstallUpdate;
+        }
+
+        public string GetUpdateUrl()
+        {
+            return config.UpdateUrl;
         }
 
         public int GetVesselId()

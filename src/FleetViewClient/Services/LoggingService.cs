@@ -16,6 +16,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
 using FleetViewClient.Models;
+using FleetViewClient.Bindings;
 using ValueType = FMSLib.Bindings.ValueType;
 
 namespace FleetViewClient.Services
@@ -219,7 +220,7 @@ namespace FleetViewClient.Services
             }
             finally
             {
-                timerAutoLog.Start();
+                (typeOfFullData == TYPE_DATATAG.Every5m ? timerFullLog300s : typeOfFullData == TYPE_DATATAG.Every10m ? timerFullLog600s : typeOfFullData == TYPE_DATATAG.Every60m ? timerFullLog3600s : timerAutoLog).Start();
             }
         }
 
@@ -290,7 +291,7 @@ namespace FleetViewClient.Services
             }
             tag.Dev = tag.Max - tag.Min;
             tag.Value = value;
-            tag.Avg = tag.Avg == null ? 0 : (tag.Avg + value) / 2;
+            tag.Avg = tag.Avg == null ? value : (tag.Avg + value) / 2;
         }
 
 

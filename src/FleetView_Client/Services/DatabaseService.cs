@@ -647,6 +647,7 @@ namespace FleetViewClient.Services
                         if (runningTrip != null)
                         {
                             runningTrip.StopTime = now;
+                            runningTrip.IsLocked = false;
                             sqLiteConnection.Update(runningTrip);
                         }
                     }

@@ -9,7 +9,13 @@ using System.Runtime.InteropServices;
 namespace MegaGuardEs
 {
 	// Structs
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._ALARMSUMMARYRECORD")]
+	[StructLayout (LayoutKind.Sequential, Pack = 8)]
+	public struct _ALARMDATARECORD {
+		public uint uiChannel;
+		public ulong ullTimeStamp;
+		public ushort usAlarmReportType;
+	}
+
 	[StructLayout (LayoutKind.Sequential, Pack = 4)]
 	public struct _ALARMSUMMARYRECORD {
 		public uint uiChannelNr;
@@ -42,14 +48,12 @@ namespace MegaGuardEs
 		public byte bAck;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._CAMCLIENT_GROUPS_INUSE")]
 	[StructLayout (LayoutKind.Sequential, Pack = 4)]
 	public struct _CAMCLIENT_GROUPS_INUSE {
 		[MarshalAs (UnmanagedType.ByValArray, SizeConst = 256)]
 		public uint[] aruiGroups;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._CHANNELVALUERECORD")]
 	[StructLayout (LayoutKind.Sequential, Pack = 8)]
 	public struct _CHANNELVALUERECORD {
 		public double dblValue;
@@ -58,7 +62,6 @@ namespace MegaGuardEs
 		public ushort usAck;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._CHANTEXTRECORD")]
 	[StructLayout (LayoutKind.Sequential, Pack = 8)]
 	public struct _CHANTEXTRECORD {
 		[MarshalAs (UnmanagedType.ByValArray, SizeConst = 11)]
@@ -86,7 +89,6 @@ namespace MegaGuardEs
 		public byte unNrDecimals;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._CHANUPDATERECORD")]
 	[StructLayout (LayoutKind.Sequential, Pack = 8)]
 	public struct _CHANUPDATERECORD {
 		public _CHANNELVALUERECORD cvrChannelValue;
@@ -101,21 +103,18 @@ namespace MegaGuardEs
 		public byte bLongUpdate;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._GROUPS_INUSE")]
 	[StructLayout (LayoutKind.Sequential, Pack = 4)]
 	public struct _GROUPS_INUSE {
 		[MarshalAs (UnmanagedType.ByValArray, SizeConst = 8)]
 		public uint[] argiGroups;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._INTENDEDRESPTEXTCLRECORD")]
 	[StructLayout (LayoutKind.Sequential, Pack = 2)]
 	public struct _INTENDEDRESPTEXTCLRECORD {
 		[MarshalAs (UnmanagedType.ByValArray, SizeConst = 153)]
 		public ushort[] szIntendedResp;
 	}
 
-	[TypeIdentifier ("a75b0128-3547-441e-a73f-882f66510853", "MegaGuardEs._STATUSTEXTCLRECORD")]
 	[StructLayout (LayoutKind.Sequential, Pack = 2)]
 	public struct _STATUSTEXTCLRECORD {
 		[MarshalAs (UnmanagedType.ByValArray, SizeConst = 44)]

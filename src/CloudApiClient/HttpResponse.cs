@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace CloudApiClient.Http
+{
+    public class HttpResponse
+    {
+        public HttpStatusCode StatusCode { get; set; }
+    }
+}
