@@ -40,7 +40,7 @@ namespace FleetViewClient.Services
         public void ChangeRedIcon(string message, bool showNotice = false)
         {
             trayIcon.Icon = new Icon("fms-red.ico");
-            var exceptVesselName = message.Substring(0, message.Length - config.GetVesselName().Length);
+            var exceptVesselName = message.EndsWith(config.GetVesselName()) ? message.Substring(0, message.Length - config.GetVesselName().Length) : message;
             trayIcon.Text = config.GetVesselName() + " - " + exceptVesselName;
             if (showNotice) trayIcon.ShowBalloonTip(10000, "FMS Client Error", message, ToolTipIcon.Error);
         }

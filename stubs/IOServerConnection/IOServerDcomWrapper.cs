@@ -53,7 +53,10 @@ namespace IOServerConnection
 
         private IOServerState ReadState()
         {
-            return JsonConvert.DeserializeObject<IOServerState>(File.ReadAllText(stateFile)) ?? throw new IOException("Empty IOServer state");
+            using (var reader = new StreamReader(new FileStream(stateFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return JsonConvert.DeserializeObject<IOServerState>(reader.ReadToEnd()) ?? throw new IOException("Empty IOServer state");
+            }
         }
 
         public IEnumerable<_ALARMDATARECORD> GetAlarms(_CAMCLIENT_GROUPS_INUSE camGroups, _GROUPS_INUSE groups)

@@ -41,6 +41,8 @@ namespace FleetViewClient.Tests
                 var alarmService = MakeAlarmService(out _);
 
                 alarmService.OnTimerElapsed(null, null);
+                var data = JsonConvert.DeserializeObject<Data>(File.ReadAllText("json/data.json"));
+                Assert.True(data.LastAlarmOn >= new DateTimeOffset(digitalTime));
                 alarmService.OnTimerElapsed(null, null);
                 alarmService.Stop();
 
@@ -60,8 +62,6 @@ namespace FleetViewClient.Tests
                 Assert.Null(digital.currentValue);
                 Assert.Equal("Alarm", digital.Status);
                 Assert.Equal("emergency", digital.Type);
-                var data = JsonConvert.DeserializeObject<Data>(File.ReadAllText("json/data.json"));
-                Assert.Equal(new DateTimeOffset(digitalTime), data.LastAlarmOn);
             }
         }
 

@@ -95,6 +95,7 @@ namespace FleetViewClient.Tests
                 var logger = StartLogging(out _, out _);
                 try
                 {
+                    Workspace.WaitFor(() => TagRows(workspace).Any(r => r["1001"] != null));
                     foreach (var value in new[] { 40, 60 })
                     {
                         workspace.SetChannel(101, "Value", value);

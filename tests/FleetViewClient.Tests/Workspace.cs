@@ -30,7 +30,8 @@ namespace FleetViewClient.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "json"));
             foreach (var file in Directory.GetFiles(Path.Combine(output, "json")))
                 File.Copy(file, Path.Combine(Folder, "json", Path.GetFileName(file)));
-            File.Copy(Path.Combine(output, "FMSLibSetting.json"), Path.Combine(Folder, "FMSLibSetting.json"));
+            foreach (var file in new[] { "FMSLibSetting.json", "fms-green.ico", "fms-yellow.ico", "fms-red.ico", "FleetViewClient.exe", "IOServerConnection.dll" })
+                File.Copy(Path.Combine(output, file), Path.Combine(Folder, file));
             File.Copy(Path.Combine(Repo, "stubs/IOServer/ioserver.json"), StateFile);
             File.Copy(Path.Combine(Repo, "stubs/MegaGuardPC/VERSIONS.CSV"), Path.Combine(Folder, @"D:\Software\System\BIN\VERSIONS.CSV"));
             Run("python3", $"stubs/MegaGuardPC/make_config_mdb.py stubs/MegaGuardPC/config_rows.json \"{Path.Combine(Folder, @"D:\Software\System\Setup\Config.mdb")}\"");
@@ -73,8 +74,9 @@ namespace FleetViewClient.Tests
 
         public void StopServer()
         {
-            server?.Kill();
-            server?.WaitForExit();
+            if (server == null || server.HasExited) return;
+            server.Kill();
+            server.WaitForExit();
         }
 
         /// <summary>The requests the FMS server stand-in took, each with path, status and body.</summary>
@@ -100,7 +102,7 @@ namespace FleetViewClient.Tests
         /// <summary>Keeps a service's timers from firing into later tests.</summary>
         public static void StopTimers(object service)
         {
-            foreach (var field in service.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Timers.Timer)))
+            foreach (var field in service.GetType().GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Timers.Timer)))
             {
                 var timer = (System.Timers.Timer)field.GetValue(service);
                 timer.Interval = int.MaxValue;
