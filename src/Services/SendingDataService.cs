@@ -84,6 +84,7 @@ namespace FleetViewClient.Services
                         default:
                             log.Error(JsonConvert.SerializeObject(sendResults));
                             databaseService.SendGeoDataFailure(unsendGeos, sendResults.Item1.StatusCode, sendResults.Item2);
+                            send_successfully = false;
                             break;
                     }
                 }
@@ -91,6 +92,7 @@ namespace FleetViewClient.Services
                 {
                     log.Error(JsonConvert.SerializeObject(ex));
                     databaseService.SendGeoDataFailure(unsendGeos, HttpStatusCode.GatewayTimeout, JsonConvert.SerializeObject(ex));
+                    throw;
                 }
             }
 
@@ -123,6 +125,7 @@ namespace FleetViewClient.Services
                         default:
                             log.Error("API tag send error: " + sendResults);
                             databaseService.SendTagDataFailure(unsendTags, sendResults.Item1.StatusCode, sendResults.Item2);
+                            send_successfully = false;
                             break;
                     }
                 }
@@ -130,6 +133,7 @@ namespace FleetViewClient.Services
                 {
                     log.Error(JsonConvert.SerializeObject(ex));
                     databaseService.SendTagDataFailure(unsendTags, HttpStatusCode.GatewayTimeout, JsonConvert.SerializeObject(ex));
+                    throw;
                 }
             }
 
@@ -167,6 +171,7 @@ namespace FleetViewClient.Services
                     log.Error(JsonConvert.SerializeObject(ex));
                     databaseService.SendFullTagDataFailure(fullTags, HttpStatusCode.GatewayTimeout, JsonConvert.SerializeObject(ex));
                     send_successfully = false;
+                    throw;
                 }
             }
 

@@ -133,7 +133,7 @@ namespace IOServerConnection
         {
             var state = ReadState();
             return state.History
-                .Where(h => h.Time > from && h.Time <= to)
+                .Where(h => Tenths(h.Time) > from && Tenths(h.Time) <= to)
                 .OrderBy(h => h.Time)
                 .Select(h =>
                 {
@@ -157,6 +157,12 @@ namespace IOServerConnection
                         bAlarm = 1
                     };
                 }).ToList();
+        }
+
+        /// <summary>An alarm's time as its record tells it, to a tenth of a second.</summary>
+        private static DateTime Tenths(DateTime time)
+        {
+            return new DateTime(time.Ticks - time.Ticks % (TimeSpan.TicksPerSecond / 10));
         }
 
         private static ushort[] Text(string text, int size)

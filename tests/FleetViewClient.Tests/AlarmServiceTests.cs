@@ -34,15 +34,17 @@ namespace FleetViewClient.Tests
         {
             using (var workspace = new Workspace())
             {
-                var analogTime = Now().AddMinutes(-10).AddMilliseconds(700);
-                var digitalTime = Now().AddMinutes(-5);
+                var analogTime = Now().AddMinutes(-2).AddMilliseconds(700);
+                var digitalTime = Now().AddMinutes(-1).AddMilliseconds(723);
+                workspace.EditJson("json/data.json", data => data["LastAlarmOn"] = new DateTimeOffset(Now().AddMinutes(-5)));
                 workspace.EditJson("MGPC01.ioserver.json", state => state["History"] = new JArray(
                     Alarm(101, analogTime, "115.5", "High", 2), Alarm(106, digitalTime, "Alarm", "Alarm", 1)));
                 var alarmService = MakeAlarmService(out _);
 
                 alarmService.OnTimerElapsed(null, null);
                 var data = JsonConvert.DeserializeObject<Data>(File.ReadAllText("json/data.json"));
-                Assert.True(data.LastAlarmOn >= new DateTimeOffset(digitalTime));
+                Assert.Equal(new DateTimeOffset(digitalTime.AddMilliseconds(-23)), data.LastAlarmOn);
+                alarmService.OnTimerElapsed(null, null);
                 alarmService.OnTimerElapsed(null, null);
                 alarmService.Stop();
 

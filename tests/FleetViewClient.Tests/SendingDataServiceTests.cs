@@ -93,6 +93,11 @@ namespace FleetViewClient.Tests
                 Assert.Single(database.GetUnsendGeos());
                 Assert.Single(database.GetUnsendAlarm());
                 Assert.Single(database.GetUnsendTrips());
+
+                workspace.StopServer();
+                sender.OnTimerElapsed(null, null);
+                Assert.Equal("MV Example - No internet connection.", windowNotifyService.trayIcon.Text);
+                Assert.Equal(504, workspace.Rows<FullTag>().Single().SentStatusCode);
             }
         }
 

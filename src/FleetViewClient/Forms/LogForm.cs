@@ -33,6 +33,8 @@ namespace FleetViewClient.Forms
             base.OnShown(e);
             position = 0;
             logText.Text = string.Join(System.Environment.NewLine, ReadNew().Split('\n').Select(l => l.TrimEnd('\r')).Reverse().Take(SHOWN_LINES).Reverse());
+            logText.SelectionStart = logText.TextLength;
+            logText.ScrollToCaret();
             listening = true;
             listenerThread = new Thread(Follow) { IsBackground = true };
             listenerThread.Start();
