@@ -18,6 +18,7 @@ namespace FleetViewClient.Tests
                 var logger = LoggingServiceTests.StartLogging(out var config, out _);
                 try
                 {
+                    Workspace.WaitFor(() => System.IO.File.ReadAllText("/proc/net/udp").Contains($":{config.GetTripPort():X4} "));
                     using (var udp = new UdpClient())
                     {
                         void Send(string text)
