@@ -50,9 +50,15 @@ namespace FMSCLient
             {
                 foreach (var pr in pname)
                 {
-                    if (pr.Id != Process.GetCurrentProcess().Id &&
-                        pr.MainModule.FileName == Process.GetCurrentProcess().MainModule.FileName)
-                        pr.Kill();
+                    try
+                    {
+                        if (pr.Id != Process.GetCurrentProcess().Id &&
+                            pr.MainModule.FileName == Process.GetCurrentProcess().MainModule.FileName)
+                            pr.Kill();
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                    }
                 }
             }
 

@@ -41,7 +41,8 @@ namespace FleetViewClient.Services
         {
             trayIcon.Icon = new Icon("fms-red.ico");
             var exceptVesselName = message.EndsWith(config.GetVesselName()) ? message.Substring(0, message.Length - config.GetVesselName().Length) : message;
-            trayIcon.Text = config.GetVesselName() + " - " + exceptVesselName;
+            var text = config.GetVesselName() + " - " + exceptVesselName;
+            trayIcon.Text = text.Length > 63 ? text.Substring(0, 63) : text;
             if (showNotice) trayIcon.ShowBalloonTip(10000, "FMS Client Error", message, ToolTipIcon.Error);
         }
 

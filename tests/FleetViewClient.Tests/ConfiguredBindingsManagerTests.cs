@@ -45,6 +45,23 @@ namespace FleetViewClient.Tests
         }
 
         [Fact]
+        public void RenamesTouchOnlyWholeTypesAndNamespaces()
+        {
+            using (new Workspace())
+            {
+                var manager = Load("Engine.Main.Speed", "EngineRoom.Main.Temperature", "Engine.MainPump.Flow", "EngineSpeed");
+
+                manager.RenameType("Engine", "Propulsion");
+                manager.RenameBinding("Propulsion.Main", "Primary", true);
+
+                var names = manager.GetBindings().Select(b => b.DataTagName).ToArray();
+                Assert.Equal(new[] { "Propulsion.Primary.Speed", "EngineRoom.Main.Temperature", "Propulsion.MainPump.Flow", "EngineSpeed" }, names);
+                Assert.Equal("Primary", manager.GetBinding("Propulsion.Primary.Speed").Namespace);
+                Assert.Equal("EngineRoom", manager.GetBinding("EngineRoom.Main.Temperature").Namespace);
+            }
+        }
+
+        [Fact]
         public void MissingFileGivesDefaultConfig()
         {
             using (new Workspace())

@@ -42,6 +42,19 @@ namespace FleetViewClient.Tests
         }
 
         [Fact]
+        public void LongErrorFitsTheTrayText()
+        {
+            using (new Workspace())
+            {
+                var windowNotifyService = new WindowNotifyService();
+
+                windowNotifyService.ChangeRedIcon("No connection to IOserver at MEGAGUARD-ENGINE-CONTROL-ROOM-PC01", true);
+
+                Assert.Equal("MV Example - No connection to IOserver at MEGAGUARD-ENGINE-CONT", windowNotifyService.trayIcon.Text);
+            }
+        }
+
+        [Fact]
         public void LogFormFollowsNewLogLines()
         {
             using (new Workspace())

@@ -69,7 +69,7 @@ namespace FleetViewClient.Services
                             if (AutoUpdater.DownloadUpdate(args))
                             {
                                 var current = Directory.GetCurrentDirectory();
-                                string destBackup = @"D:\Software\System\FMS" + $"{DateTime.Now.Year}{DateTime.Now.Month}{DateTime.Now.Hour}{DateTime.Now.Minute}";
+                                string destBackup = @"D:\Software\System\FMS" + $"{DateTime.Now:yyyyMMddHHmm}";
 
                                 CreateBackUp(current, destBackup, true);
                                 System.Environment.Exit(1);

@@ -21,14 +21,14 @@ namespace FleetViewClient.Services
             try
             {
                 var jsonString = File.ReadAllText(CONFIG_FILE);
-                config = JsonConvert.DeserializeObject<FMSLib.Models.Config>(jsonString);
+                config = JsonConvert.DeserializeObject<FMSLib.Models.Config>(jsonString) ?? throw new JsonException("Empty file");
             }
             catch (Exception)
             {
                 MessageBox.Show($"Failed reading file {CONFIG_FILE}. Default file applied.");
             }
 
-            if (config.Servers.Length < 1)
+            if (config.Servers == null || config.Servers.Length < 1)
             {
                 MessageBox.Show($@"No server configured in {CONFIG_FILE}. Application exit.");
                 System.Environment.Exit(1);

@@ -135,7 +135,7 @@ namespace FleetViewClient.Services
 
         public void RenameType(string oldName, string newName)
         {
-            var matchedBindings = this.bindingsList.Where(b => b.DataTagName.StartsWith(oldName));
+            var matchedBindings = this.bindingsList.Where(b => b.DataTagName.StartsWith(oldName + "."));
             foreach (var binding in matchedBindings)
             {
                 var attribute = binding.DataTagName;
@@ -152,7 +152,7 @@ namespace FleetViewClient.Services
         {
             if (isParentNode)
             {
-                var matchedBindings = this.bindingsList.Where(b => b.DataTagName.StartsWith(oldName));
+                var matchedBindings = this.bindingsList.Where(b => b.DataTagName.StartsWith(oldName + "."));
                 foreach (var binding in matchedBindings)
                 {
                     var attribute = binding.DataTagName;
