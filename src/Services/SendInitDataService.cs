@@ -35,7 +35,17 @@ namespace FleetViewClient.Services
 
         public void Start()
         {
-            if (LogVersionInfo(configService))
+            bool sent = false;
+            try
+            {
+                sent = LogVersionInfo(configService);
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex.Message, ex);
+            }
+
+            if (sent)
             {
                 log.Info("Send version and channel data successfully. ");
                 sendLogTimer.Stop();
@@ -98,8 +108,10 @@ namespace FleetViewClient.Services
                 ApiClient apiClient = new ApiClient();
                 try
                 {
-                    apiClient.LogVersionInfo(versionRequest, config.GetToken());
-                    apiClient.LogChannelGroup(channelInfoMessage, config.GetToken());
+                    var versionResult = apiClient.LogVersionInfo(versionRequest, config.GetToken());
+                    var channelResult = apiClient.LogChannelGroup(channelInfoMessage, config.GetToken());
+                    if (versionResult.Item1.StatusCode != System.Net.HttpStatusCode.OK || channelResult.Item1.StatusCode != System.Net.HttpStatusCode.OK)
+                        return false;
                 }
                 catch (Exception ex)
                 {

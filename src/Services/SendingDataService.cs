@@ -183,7 +183,7 @@ namespace FleetViewClient.Services
             var send_successfully = true;
 
             var activeAlarms = databaseService.GetActiveAlarm();
-            if (activeAlarms.Count == 0)
+            if (activeAlarms.Count == 0 && !lastActiveAlarms.Any())
             {
                 return send_successfully;
             }
@@ -345,7 +345,7 @@ namespace FleetViewClient.Services
             var send_successfully = true;
             try
             {
-                send_successfully = sendGeoAndTagData() && sendAlarmData() && sendActiveAlarms() && SendTrips();
+                send_successfully = sendGeoAndTagData() & sendAlarmData() & sendActiveAlarms() & SendTrips();
                 if (!send_successfully)
                 {
                     this.windowNotifyService.ChangeYellowIcon("Not all data was sent. Check log.");

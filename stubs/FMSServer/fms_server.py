@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the FMS cloud server (which can't be had here), on 127.0.0.1.
 
-POST <path>: answers 401 unless the Authorization header is "Bearer <token>", 200 otherwise; every request it
+POST <path>: answers 401 unless the Authorization header is "Bearer <token>", 400 for a --refuse path, 200 otherwise; every request it
 took is appended as one JSON line (time, path, status, body) to the --requests file.
 GET <path ending in checkClientUpdate>: the update description that AutoUpdater reads (--update-version, --update-package).
 GET /update/<name>: the update package.
@@ -24,13 +24,15 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         raw = self.rfile.read(int(self.headers.get('Content-Length', 0))).decode('utf-8')
         status = 200 if self.headers.get('Authorization') == 'Bearer ' + args.token else 401
+        if status == 200 and self.path in args.refuse:
+            status = 400
         try:
             body = json.loads(raw)
         except ValueError:
             body = raw
         with open(args.requests, 'a') as f:
             f.write(json.dumps({'time': datetime.datetime.now().isoformat(), 'path': self.path, 'status': status, 'body': body}) + '\n')
-        self.answer(status, 'OK' if status == 200 else 'Unauthorized')
+        self.answer(status, {200: 'OK', 400: 'Refused'}.get(status, 'Unauthorized'))
 
     def do_GET(self):
         path = self.path.split('?')[0]
@@ -56,5 +58,6 @@ if __name__ == '__main__':
     parser.add_argument('--requests', default='fms-requests.jsonl')
     parser.add_argument('--update-version', default='0.0.0.0', help='version the update description offers')
     parser.add_argument('--update-package', help='file served as the update package')
+    parser.add_argument('--refuse', action='append', default=[], help='POST path answered 400 (repeatable)')
     args = parser.parse_args()
     ThreadingHTTPServer(('127.0.0.1', args.port), Handler).serve_forever()

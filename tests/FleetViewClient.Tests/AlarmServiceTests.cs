@@ -109,6 +109,26 @@ namespace FleetViewClient.Tests
             }
         }
 
+        [Fact]
+        public void FailedReadIsLoggedAndStopHoldsDuringARun()
+        {
+            using (var workspace = new Workspace())
+            {
+                var alarmService = MakeAlarmService(out _);
+                var memory = new log4net.Appender.MemoryAppender();
+                var repository = (log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository(typeof(AlarmService).Assembly);
+                repository.Root.AddAppender(memory);
+                File.Delete(workspace.StateFile);
+
+                alarmService.Stop();
+                alarmService.OnTimerElapsed(null, null);
+                repository.Root.RemoveAppender(memory);
+
+                Assert.Contains(memory.GetEvents(), e => e.MessageObject is FileNotFoundException);
+                Assert.False(((System.Timers.Timer)typeof(AlarmService).GetField("timer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(alarmService)).Enabled);
+            }
+        }
+
         [Theory]
         [InlineData(0, 1, "Normal")]
         [InlineData(2, 1, "High")]

@@ -51,6 +51,15 @@ namespace FleetViewClient.Tests
             }
         }
 
+        private static bool Retrying(SendInitDataService service)
+        {
+            service.Start();
+            var retry = (System.Timers.Timer)typeof(SendInitDataService).GetField("sendLogTimer", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            var retrying = retry.Enabled;
+            Workspace.StopTimers(service);
+            return retrying;
+        }
+
         [Fact]
         public void BrokenJsonFileMakesItRetry()
         {
@@ -60,12 +69,20 @@ namespace FleetViewClient.Tests
                 File.Delete("json/prefix.json");
                 var service = MakeService(new ConfigService());
 
-                service.Start();
-                var retry = (System.Timers.Timer)typeof(SendInitDataService).GetField("sendLogTimer", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-                var retrying = retry.Enabled;
-                Workspace.StopTimers(service);
+                Assert.True(Retrying(service));
+                File.WriteAllText("json/fms.json", "{");
+                Assert.True(Retrying(service));
+            }
+        }
 
-                Assert.True(retrying);
+        [Fact]
+        public void RefusedChannelListMakesItRetry()
+        {
+            using (var workspace = new Workspace())
+            {
+                workspace.StartServer(refuse: "/api/v1.3/log/channelGroup");
+
+                Assert.True(Retrying(MakeService(new ConfigService())));
             }
         }
 

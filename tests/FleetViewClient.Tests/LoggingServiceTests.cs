@@ -21,8 +21,9 @@ namespace FleetViewClient.Tests
         /// <summary>The services as Main joins them.</summary>
         internal static LoggingService StartLogging(out ConfigService config, out DatabaseService database)
         {
-            config = new ConfigService();
+            var connection = config = new ConfigService();
             var wrapper = new IOServerDcomWrapper(config.GetServiceInfo());
+            wrapper.ServerConnectionChanged += (sender, e) => connection.IsConnected = e.IsMainServerConnected;
             var channels = new ChannelDataController(wrapper);
             database = new DatabaseService(config);
             var logger = new LoggingService(config, database, new BindingFactory(channels));
@@ -111,7 +112,7 @@ namespace FleetViewClient.Tests
                     Assert.Equal(40, speed.Min);
                     Assert.Equal(60, speed.Max);
                     Assert.Equal(20, speed.Dev);
-                    Assert.Equal(56.25, speed.Avg);
+                    Assert.Equal(52.5, speed.Avg);
                     Assert.Equal(60.0, Convert.ToDouble(speed.Value));
                     Assert.Equal("85.5", request.Records[1050].Value);
                     Assert.Equal(51.9, request.GeoData.Latitude);

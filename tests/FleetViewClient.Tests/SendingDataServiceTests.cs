@@ -40,7 +40,8 @@ namespace FleetViewClient.Tests
                 workspace.StartServer();
                 var config = new ConfigService { IsConnected = true };
                 windowNotifyService = windowNotifyService ?? new WindowNotifyService();
-                var sender = new SendingDataService(FillDatabase(config), config, windowNotifyService);
+                var database = FillDatabase(config);
+                var sender = new SendingDataService(database, config, windowNotifyService);
 
                 sender.OnTimerElapsed(null, null);
 
@@ -63,6 +64,33 @@ namespace FleetViewClient.Tests
                 sender.OnTimerElapsed(null, null);
                 Assert.Single(workspace.Requests("/api/v1.3/activeAlarm"));
                 Assert.Single(workspace.Requests("/api/v1.3/fulltag"));
+
+                database.UpdateActiveAlarm(null);
+                sender.OnTimerElapsed(null, null);
+                sender.OnTimerElapsed(null, null);
+                var cleared = workspace.Requests("/api/v1.3/activeAlarm");
+                Assert.Equal(2, cleared.Count);
+                Assert.Empty(cleared[1]["body"]["ActiveAlarm"]);
+            }
+        }
+
+        [Fact]
+        public void RefusedTagsDoNotHoldBackAlarmsAndTrips()
+        {
+            using (var workspace = new Workspace())
+            {
+                workspace.StartServer(refuse: "/api/v1.3/tag");
+                var config = new ConfigService { IsConnected = true };
+                windowNotifyService = windowNotifyService ?? new WindowNotifyService();
+                var sender = new SendingDataService(FillDatabase(config), config, windowNotifyService);
+
+                sender.OnTimerElapsed(null, null);
+
+                Assert.Equal(400, workspace.Rows<Tag>().Single().SentStatusCode);
+                Assert.Single(workspace.Requests("/api/v1.3/alarm"));
+                Assert.Single(workspace.Requests("/api/v1.3/activeAlarm"));
+                Assert.Single(workspace.Requests("/api/v1.3/trip"));
+                Assert.Equal("MV Example - Not all data was sent. Check log.", windowNotifyService.trayIcon.Text);
             }
         }
 

@@ -59,10 +59,10 @@ namespace FleetViewClient.Tests
         }
 
         /// <summary>Starts the FMS server stand-in and points FMSLibSetting.json at it.</summary>
-        public void StartServer(string token = "vessel-token", string updateVersion = "0.0.0.0")
+        public void StartServer(string token = "vessel-token", string updateVersion = "0.0.0.0", string refuse = null)
         {
             var port = FreePort();
-            server = Run("python3", $"stubs/FMSServer/fms_server.py --port {port} --token {token} --update-version {updateVersion} --requests \"{Path.Combine(Folder, "requests.jsonl")}\"", false);
+            server = Run("python3", $"stubs/FMSServer/fms_server.py --port {port} --token {token} --update-version {updateVersion} --requests \"{Path.Combine(Folder, "requests.jsonl")}\"{(refuse == null ? "" : " --refuse " + refuse)}", false);
             EditJson("FMSLibSetting.json", setting => setting["ServerAddress"] = $"http://127.0.0.1:{port}/");
             EditJson("json/fms.json", config => config["UpdateUrl"] = $"http://127.0.0.1:{port}/api/v1.3/log/checkClientUpdate");
             for (int i = 0; i < 100; i++)

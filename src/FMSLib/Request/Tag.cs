@@ -27,6 +27,9 @@ namespace FMSLib.Request.Tag
     /// <summary>The statistics of a number tag over a full data interval.</summary>
     public class TagDataFull : TagDatav1_2
     {
+        /// <summary>The number of samples in Avg.</summary>
+        [JsonIgnore]
+        public int Count { get; set; }
     }
 
     public class EditTagRequestv1_1

@@ -55,6 +55,7 @@ namespace FleetViewClient.Services
 
         DatabaseService databaseService;
         private System.Timers.Timer? timer;
+        private volatile bool stopped;
         private Dictionary<int, ChannelConfig> channelConfigs;
         private IDBService info;
 
@@ -78,11 +79,13 @@ namespace FleetViewClient.Services
 
         public void Start()
         {
+            stopped = false;
             timer.Start();
         }
 
         public void Stop()
         {
+            stopped = true;
             timer.Stop();
         }
 
@@ -140,11 +143,11 @@ namespace FleetViewClient.Services
             }
             catch (Exception ex)
             {
-
+                log.Error(ex);
             }
             finally
             {
-                timer.Start(); 
+                if (!stopped) timer.Start(); 
             }
         }
 
@@ -218,7 +221,7 @@ namespace FleetViewClient.Services
             {
                 try
                 {
-                    AlarmModel alarm = MakeAlarmItem(records[i], textRecords[i], updateRecords[i], canAck);
+                    AlarmModel alarm = MakeAlarmItem(records[i], textRecords?[i] ?? default, updateRecords[i], canAck);
                     vmItems.Add(alarm);
                 }
                 catch (Exception e)
@@ -389,7 +392,7 @@ namespace FleetViewClient.Services
                     log.Debug("Start GetAlarmHistory");
                     var records = server.GetAlarmHistory(start.LocalDateTime, end.LocalDateTime);
 
-                    log.InfoFormat("Finish GetAlarmHistory, get {0} alarms.", records.Count());
+                    log.InfoFormat("Finish GetAlarmHistory, get {0} alarms.", records?.Count() ?? 0);
 
                     var alarmsInRange = MakeAlarmHistory(records?.ToArray());
                     if (alarmsInRange.Any())

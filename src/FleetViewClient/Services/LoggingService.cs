@@ -40,6 +40,7 @@ namespace FleetViewClient.Services
         Dictionary<int, TagDataFull> fullTagList600 = new Dictionary<int, TagDataFull>();
         Dictionary<int, TagDataFull> fullTagList300 = new Dictionary<int, TagDataFull>();
         Dictionary<int, TagDataFull> fullTagList60 = new Dictionary<int, TagDataFull>();
+        readonly object statisticLock = new object();
 
         public LoggingService(ConfigService config, DatabaseService dbService, BindingFactory factory)
         {
@@ -174,6 +175,7 @@ namespace FleetViewClient.Services
                 if (numberBindings.Count() > 0)
                 {
                     foreach (var nb in numberBindings)
+                    lock (statisticLock)
                     {
                         updateStatisticOfFullTag(typeOfFullData, nb.Id, nb.GetValue(), ValueType.Number);
                         records[nb.Id] = GetFulLTagListFromInterval(typeOfFullData)[nb.Id];
@@ -185,11 +187,12 @@ namespace FleetViewClient.Services
                 if (geoBindings.Count() > 0)
                 {
                     var geo = geoBindings.First();
+                    var position = geo.GetValue();
                     el.GeoData = new GeoData
                     {
                         DataTagId = this.vesselId,
-                        Latitude = geo.GetValue().Item2,
-                        Longitude = geo.GetValue().Item1,
+                        Latitude = position.Item2,
+                        Longitude = position.Item1,
                         Timestamp = now
                     };
                 }
@@ -269,6 +272,7 @@ namespace FleetViewClient.Services
             }
 
             if (type == ValueType.Number)
+            lock (statisticLock)
             {
                 if (!fullTagList.ContainsKey(tagId)) {
                     fullTagList[tagId] = new TagDataFull();
@@ -291,7 +295,8 @@ namespace FleetViewClient.Services
             }
             tag.Dev = tag.Max - tag.Min;
             tag.Value = value;
-            tag.Avg = tag.Avg == null ? value : (tag.Avg + value) / 2;
+            tag.Count++;
+            tag.Avg = tag.Avg == null ? value : tag.Avg + (value - tag.Avg) / tag.Count;
         }
 
 
@@ -300,6 +305,8 @@ namespace FleetViewClient.Services
             if (!config.IsConnected)
             {
                 log.Debug("Server not connected. Do not log data.");
+                timer.Start();
+                return;
             }
 
             try
@@ -345,11 +352,12 @@ namespace FleetViewClient.Services
                 if (geoBindings.Count() > 0)
                 {
                     var geo = geoBindings.First();
+                    var position = geo.GetValue();
                     var tags = new GeoData
                     {
                         DataTagId = vesselId,
-                        Latitude = geo.GetValue().Item2,
-                        Longitude = geo.GetValue().Item1,
+                        Latitude = position.Item2,
+                        Longitude = position.Item1,
                         Timestamp = now
                     };
                     dbService.InsertGeo(tags);

@@ -231,6 +231,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
+                    sqLiteConnection.Dispose();
                     log.Error(ex.Message, ex);
                 }
                 finally
@@ -333,7 +334,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message);
+                    log.Error(ex.Message, ex);
                 }
                 finally
                 {
@@ -509,7 +510,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message, ex);
+                    Console.WriteLine(ex.Message);
                     return null;
                 }
                 finally
@@ -545,7 +546,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message, ex);
+                    Console.WriteLine(ex.Message);
                     return null;
                 }
                 finally
@@ -582,7 +583,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message, ex);
+                    Console.WriteLine(ex.Message);
                     return new List<AlarmModel>();
                 }
                 finally
@@ -619,7 +620,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message, ex);
+                    Console.WriteLine(ex.Message);
                     return new List<ActiveAlarmModel>();
                 }
                 finally
@@ -728,7 +729,7 @@ namespace FleetViewClient.Services
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message, ex);
+                    Console.WriteLine(ex.Message);
                     throw;
                 }
                 finally
