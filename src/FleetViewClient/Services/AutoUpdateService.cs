@@ -13,13 +13,13 @@ namespace FleetViewClient.Services
 
         static System.Timers.Timer checkUpdateTimer;
         private const int RETRY_CHECK_UPDATE_TIMEOUT = 86400000; // 1 day = 1000 * 60 * 60 * 24
-        private bool IsSlientUpdate = true;
+        private bool IsSilentUpdate = true;
         private readonly ConfigService configService = new ConfigService();
 
         public AutoUpdateService(WindowNotifyService windowNotifyService)
         {
             this.windowNotifyService = windowNotifyService;
-            IsSlientUpdate = configService.GetAutoUpdate();
+            IsSilentUpdate = configService.GetAutoUpdate();
 
             AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
             AutoUpdater.Mandatory = true;
@@ -27,7 +27,7 @@ namespace FleetViewClient.Services
             AutoUpdater.ShowRemindLaterButton = true;
             AutoUpdater.ApplicationExitEvent += AutoUpdater_ApplicationExitEvent;
             checkUpdateTimer = new System.Timers.Timer(RETRY_CHECK_UPDATE_TIMEOUT) { AutoReset = true };
-            checkUpdateTimer.Elapsed += (sender, e) => checkUpdate(sender, e, IsSlientUpdate);
+            checkUpdateTimer.Elapsed += (sender, e) => checkUpdate(sender, e, IsSilentUpdate);
             checkUpdateTimer.Start();
 
             System.Windows.Forms.MenuItem checkUpdateMenuItem = new System.Windows.Forms.MenuItem("Check Update", (sender, e) => checkUpdate(sender, e, false)) { DefaultItem = false };
@@ -36,7 +36,7 @@ namespace FleetViewClient.Services
 
         private void checkUpdate(object sender, EventArgs e, bool silentUpdate)
         {
-            IsSlientUpdate = silentUpdate;
+            IsSilentUpdate = silentUpdate;
             AutoUpdater.Start($"{configService.GetUpdateUrl()}?vesselId={configService.GetVesselId()}");
         }
 
@@ -47,7 +47,7 @@ namespace FleetViewClient.Services
                 if (args.IsUpdateAvailable)
                 {
                     System.Windows.Forms.DialogResult dialogResult;
-                    if (IsSlientUpdate)
+                    if (IsSilentUpdate)
                     {
                         dialogResult = System.Windows.Forms.DialogResult.OK;
                     }
@@ -98,7 +98,7 @@ namespace FleetViewClient.Services
                 }
             }
 
-            IsSlientUpdate = configService.GetAutoUpdate();
+            IsSilentUpdate = configService.GetAutoUpdate();
         }
 
         // Only created zip file (Need extract files)

@@ -36,7 +36,7 @@ namespace FleetViewClient.Services
         public void ExportBindingsToFile(string filePath)
         {
             Stream myStream;
-            var load = new SaveFileDialog()
+            var saveFileDialog = new SaveFileDialog()
             {
                 Filter = "json files (*.json)|*.json|All files (*.*)|*.json",
                 FilterIndex = 2,
@@ -44,12 +44,12 @@ namespace FleetViewClient.Services
                 RestoreDirectory = true,
             };
 
-            if (load.ShowDialog() == DialogResult.OK)
+            if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                if ((myStream = load.OpenFile()) != null)
+                if ((myStream = saveFileDialog.OpenFile()) != null)
                 {
                     myStream.Close();
-                    this.SaveBindingsToFile(load.FileName, true);
+                    this.SaveBindingsToFile(saveFileDialog.FileName, true);
                 }
             }
         }

@@ -160,7 +160,7 @@ namespace FleetViewClient.Services
                     bindingToLog.Add(b);
                 }
 
-                var el = new EditFullTagRequest
+                var fullTagRequest = new EditFullTagRequest
                 {
                     VesselId = this.vesselId,
                     Records = new Dictionary<int, TagDatav1_2>(),
@@ -178,7 +178,7 @@ namespace FleetViewClient.Services
                     lock (statisticLock)
                     {
                         updateStatisticOfFullTag(typeOfFullData, nb.Id, nb.GetValue(), ValueType.Number);
-                        records[nb.Id] = GetFulLTagListFromInterval(typeOfFullData)[nb.Id];
+                        records[nb.Id] = GetFullTagListFromInterval(typeOfFullData)[nb.Id];
                         ResetStatisticDataTag(typeOfFullData, nb.Id);
                     }
                 }
@@ -188,7 +188,7 @@ namespace FleetViewClient.Services
                 {
                     var geo = geoBindings.First();
                     var position = geo.GetValue();
-                    el.GeoData = new GeoData
+                    fullTagRequest.GeoData = new GeoData
                     {
                         DataTagId = this.vesselId,
                         Latitude = position.Item2,
@@ -208,18 +208,18 @@ namespace FleetViewClient.Services
                     }
                 }
 
-                el.Records = records;
+                fullTagRequest.Records = records;
 
-                if (el.GeoData == null && el.Records.Count() == 0)
+                if (fullTagRequest.GeoData == null && fullTagRequest.Records.Count() == 0)
                 {
                     log.Info("Nothing to log full tag request.");
                     return;
                 }
 
-                dbService.InsertFullTag(el);
+                dbService.InsertFullTag(fullTagRequest);
 
                 log.Info("Full tags created");
-                log.Debug("Inserted full data tags: " + JsonConvert.SerializeObject(el));
+                log.Debug("Inserted full data tags: " + JsonConvert.SerializeObject(fullTagRequest));
             }
             finally
             {
@@ -227,7 +227,7 @@ namespace FleetViewClient.Services
             }
         }
 
-        Dictionary<int, TagDataFull> GetFulLTagListFromInterval(TYPE_DATATAG typeOfData)
+        Dictionary<int, TagDataFull> GetFullTagListFromInterval(TYPE_DATATAG typeOfData)
         {
             Dictionary<int, TagDataFull> fullTagList = new Dictionary<int, TagDataFull>();
             if (typeOfData == TYPE_DATATAG.Every60m)
@@ -353,15 +353,15 @@ namespace FleetViewClient.Services
                 {
                     var geo = geoBindings.First();
                     var position = geo.GetValue();
-                    var tags = new GeoData
+                    var geoData = new GeoData
                     {
                         DataTagId = vesselId,
                         Latitude = position.Item2,
                         Longitude = position.Item1,
                         Timestamp = now
                     };
-                    dbService.InsertGeo(tags);
-                    log.Debug("Inserted geos: " + JsonConvert.SerializeObject(tags));
+                    dbService.InsertGeo(geoData);
+                    log.Debug("Inserted geos: " + JsonConvert.SerializeObject(geoData));
                 }
 
                 if (analogStringBindings.Count() > 0)

@@ -44,8 +44,8 @@ namespace FleetViewClient.Services
             DB_VACUUM_INTERVAL = configService.DBVacuumInterval();
             var currentDirectory = Directory.GetCurrentDirectory();
             var json = File.ReadAllText(currentDirectory + "/FMSLibSetting.json");
-            var repo = JsonConvert.DeserializeObject<Setting>(json);
-            timer = new Timer(repo.SendDataInterval) { AutoReset = false };
+            var setting = JsonConvert.DeserializeObject<Setting>(json);
+            timer = new Timer(setting.SendDataInterval) { AutoReset = false };
             timer.Elapsed += OnTimerElapsed;
         }
 
@@ -235,7 +235,7 @@ namespace FleetViewClient.Services
             {
                 return true;
             }
-            var alarmModels = new List<AddAlarmRequest>();
+            var alarmRequests = new List<AddAlarmRequest>();
             foreach (AlarmModel mDBObj in alarmDBObjs)
             {
                 var alarmRequest = new AddAlarmRequest
@@ -253,13 +253,13 @@ namespace FleetViewClient.Services
                     Type = mDBObj.Type,
                     Status = mDBObj.Status
                 };
-                alarmModels.Add(alarmRequest);
+                alarmRequests.Add(alarmRequest);
             }
 
             try
             {
-                log.Info("Prepare to send " + alarmModels.Count().ToString() + " alarms.");
-                var sendResults = this.apiClient.InsertAlarmData(alarmModels, token);
+                log.Info("Prepare to send " + alarmRequests.Count().ToString() + " alarms.");
+                var sendResults = this.apiClient.InsertAlarmData(alarmRequests, token);
 
                 switch (sendResults.Item1.StatusCode)
                 {
