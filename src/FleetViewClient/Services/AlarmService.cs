@@ -74,7 +74,7 @@ namespace FleetViewClient.Services
             this.channelConfigs = info.GetChannelConfig();
             timer = new System.Timers.Timer(GET_ALARM_INTERVAL);
             timer.AutoReset = false;
-            timer.Elapsed += OnTimerElapsed; ;
+            timer.Elapsed += OnTimerElapsed;
         }
 
         public void Start()
@@ -181,9 +181,6 @@ namespace FleetViewClient.Services
         {
             if (!config.IsConnected) return null;
 
-            IEnumerable<_ALARMSUMMARYRECORD> records = new List<_ALARMSUMMARYRECORD>();
-            IEnumerable<AlarmModel> alarms = new List<AlarmModel>();
-
             var ack = new AlarmGroupConfig
             {
                 Show = GroupStatus.BothActiveOR,
@@ -204,15 +201,13 @@ namespace FleetViewClient.Services
             _CHANTEXTRECORD[] textRecords = server.GetChannelBlockInfo(channels)?.ToArray();
             UpdateDescriptions(channels.ToArray());
 
-            alarms = MakeAlarms(nowPendingAlarms, textRecords, updateRecords, false);
-            return alarms;
+            return MakeAlarms(nowPendingAlarms, textRecords, updateRecords, false);
 
         }
         private List<AlarmModel> MakeAlarms(_ALARMDATARECORD[] records, _CHANTEXTRECORD[] textRecords, _CHANUPDATERECORD[] updateRecords, bool canAck)
         {
             List<AlarmModel> vmItems = new List<AlarmModel>();
-            var uniqueRecords = records;
-            var channels = uniqueRecords.Select(r => r.uiChannel).ToArray();
+            var channels = records.Select(r => r.uiChannel).ToArray();
             UpdateDescriptions(channels);
 
             if (channels.Count() == 0) return vmItems;
@@ -294,7 +289,7 @@ namespace FleetViewClient.Services
             ushort status = updateRecord.cvrChannelValue.usStatus;
             ushort alarmType = updateRecord.unAlarmType;
 
-            bool skipped = (status & CAMCLIENT_GROUP_SIZE) == CAMCLIENT_GROUP_SIZE;
+            bool skipped = (status & 256) == 256;
             bool inhibited = ((status & 512) == 512)
                 && ((status & 0b110011) > 0)
                 && !(updateRecord.unAlarmType == 6);
@@ -346,9 +341,7 @@ namespace FleetViewClient.Services
 
         private DateTimeOffset GetTimestamp(ulong unix)
         {
-            var timestamp = epoch;
-            timestamp = timestamp.AddMilliseconds(unix);
-            return timestamp.LocalDateTime;
+            return epoch.AddMilliseconds(unix).LocalDateTime;
         }
 
         private string[] ExtractStatusTexts(ushort[] text)
@@ -534,8 +527,7 @@ namespace FleetViewClient.Services
                     descriptions[channel] = ConvertUnicodeToString(record.szDesc);
                     units[channel] = ConvertUnicodeToString(record.szUnits);
                     isAnalog[channel] = record.unChannelType == 1;
-                    var t = ConvertUnicodeToString(record.szLimits);
-                    limits[channel] = ExtractLimits(t);
+                    limits[channel] = ExtractLimits(ConvertUnicodeToString(record.szLimits));
                 }
             }
             catch (Exception ex)
@@ -568,7 +560,7 @@ namespace FleetViewClient.Services
         private string ConvertUnicodeToString(ushort[] unicode)
         {
             var size = unicode.Length * Marshal.SizeOf(typeof(ushort));
-            byte[] bytes = new byte[unicode.Count() * Marshal.SizeOf(typeof(ushort))];
+            byte[] bytes = new byte[size];
             Buffer.BlockCopy(unicode, 0, bytes, 0, size);
             var result = Encoding.Unicode.GetString(bytes);
 

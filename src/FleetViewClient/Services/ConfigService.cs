@@ -94,12 +94,12 @@ namespace FleetViewClient.Services
             {
                 return new List<int>()
                 {
-                    HttpStatusCode.Unauthorized.GetHashCode(),
+                    (int)HttpStatusCode.Unauthorized,
                     429,
                     (int)HttpStatusCode.BadGateway,
                     (int)HttpStatusCode.GatewayTimeout,
                     0
-                }; ;
+                };
             }
         }
 

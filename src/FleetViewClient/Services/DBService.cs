@@ -84,8 +84,7 @@ namespace FleetViewClient.Services
 
         public List<ChannelConfig> GetAllChannel()
         {
-            var results = channels.Values.Where(w => w.Description != null).ToList();
-            return results;
+            return channels.Values.Where(w => w.Description != null).ToList();
         }
 
         private IEnumerable<T> LoadAllEntries<T>(string table) where T : new()
@@ -142,8 +141,7 @@ namespace FleetViewClient.Services
             log.Info("Loading alarm groups from database");
             try
             {
-                var result = this.LoadAllEntries<AlarmGroupDBConfig>(GROUPS_TABLE);
-                return result.ToList();
+                return this.LoadAllEntries<AlarmGroupDBConfig>(GROUPS_TABLE).ToList();
             }
             catch (Exception e)
             {

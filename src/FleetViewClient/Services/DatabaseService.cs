@@ -256,11 +256,11 @@ namespace FleetViewClient.Services
                     using (SQLiteConnection sqLiteConnection = new SQLiteConnection(dbPath, true))
                     {
                         var fromTime = DateTimeOffset.Now.AddDays(-MAX_DAYS_KEEP_DATA);
-                        var tag = sqLiteConnection.Table<Tag>().Where(t => t.Timestamp < fromTime).Delete();
-                        var fulltag = sqLiteConnection.Table<FullTag>().Where(t => t.Timestamp < fromTime).Delete();
-                        var geo = sqLiteConnection.Table<Geo>().Where(t => t.Timestamp < fromTime).Delete();
-                        var alarm = sqLiteConnection.Table<AlarmModel>().Where(t => t.timestampLastOccurence < fromTime).Delete();
-                        var trip = sqLiteConnection.Table<Trip>().Where(t => t.StartTime < fromTime).Delete();
+                        sqLiteConnection.Table<Tag>().Where(t => t.Timestamp < fromTime).Delete();
+                        sqLiteConnection.Table<FullTag>().Where(t => t.Timestamp < fromTime).Delete();
+                        sqLiteConnection.Table<Geo>().Where(t => t.Timestamp < fromTime).Delete();
+                        sqLiteConnection.Table<AlarmModel>().Where(t => t.timestampLastOccurence < fromTime).Delete();
+                        sqLiteConnection.Table<Trip>().Where(t => t.StartTime < fromTime).Delete();
                     }
                 }
                 catch (Exception ex)
@@ -285,7 +285,7 @@ namespace FleetViewClient.Services
                 Console.WriteLine("Obtained lock in InsertFullTag");
                 try
                 {
-                    var tag = new FMSLib.Models.FullTag()
+                    var tag = new FullTag()
                     {
                         VesselId = request.VesselId,
                         Timestamp = request.Timestamp,
@@ -320,7 +320,7 @@ namespace FleetViewClient.Services
                 Console.WriteLine("Obtained lock in InsertTag");
                 try
                 {
-                    var tag = new FleetViewClient.Models.Tag()
+                    var tag = new Tag()
                     {
                         VesselId = request.VesselId,
                         Timestamp = request.Timestamp,
